@@ -652,7 +652,7 @@ namespace GeoLaplace
                         myResiduals = this.residualsTraversal[i];
                     }
                     // isnull is true when the component has at least one nonzero residual.
-                    // All-zero components are not written to the stream at all.
+                    // Every component is written, since Decode reads one block per basis vector.
                     bool isnull = false;
                     foreach (int res in myResiduals)
                     {
@@ -662,9 +662,9 @@ namespace GeoLaplace
                             break;
                         }
                     }
+                    ArithCoder.encode(myResiduals.ToArray(), outStream);
                     if (isnull)
                     {
-                        ArithCoder.encode(myResiduals.ToArray(), outStream);
                         anchorComponents2++;
                     }
                     else

@@ -324,8 +324,8 @@ namespace GeoLaplace
                         points[j] = p;
 
                         // Some quality statitics are comuted in this stage
-                        Point3D tmp = p - input[i].Points[j];
-                        this.MSE += tmp.DotProduct(tmp);
+                        Point3D err = p - input[i].Points[j];
+                        this.MSE += err.DotProduct(err);
                     }
                 }
 

@@ -112,9 +112,8 @@ namespace GeoLaplace
                 startCompression(startingIndex);
                 numOfComponents++;
                 // Stops once the count of encoded symbols reaches the number of triangles minus
-                // the components minus one, since each component's seed triangle carries no
-                // symbol.
-                if (lastTriangle >= U.Length - numOfComponents - 1)
+                // the components, since each component's seed triangle carries no symbol.
+                if (lastTriangle >= U.Length - numOfComponents)
                 {
                     // vsechny trojuhelniky navstiveny, konec algoritmu
                     break;

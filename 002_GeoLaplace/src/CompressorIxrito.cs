@@ -355,9 +355,9 @@ namespace GeoLaplace
                     decompressor.Run();
                     #endregion
 
-                    int[] map = new int[this.encodeOrder.Count];
+                    int[] map = new int[pointCount];
 
-                    for (int i = 0; i < this.encodeOrder.Count; i++)
+                    for (int i = 0; i < map.Length; i++)
                         map[i] = -1;
 
 

@@ -19,7 +19,8 @@ namespace GeoLaplace
         private int filesRead;
 
         /// <summary>
-        /// Loads the file and returns the cleaned mesh with a fresh corner table.
+        /// Loads the file and returns the cleaned mesh, each component starting with a face the
+        /// Edgebreaker coder can start from.
         /// </summary>
         public TriangleMesh Execute(string fileName)
         {
@@ -92,8 +93,6 @@ namespace GeoLaplace
             // Splitting fans renames vertices in faces and appends points, so the table is stale.
             mesh.initCornerTable();
             mesh.swapComponentFirstTriangles();
-            // The swap moves faces, so the table is rebuilt once more to match them.
-            mesh.initCornerTable();
 
             return mesh;
         }

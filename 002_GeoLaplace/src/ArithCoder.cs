@@ -218,12 +218,6 @@ namespace GeoLaplace
         /// </summary>
         private const uint Top = 1u << 24;
 
-        /// <summary>
-        /// Largest P0 + P1 the coder uses; with a range of at least 2^24 each symbol keeps a
-        /// sub-range of at least 2^8.
-        /// </summary>
-        private const uint MaxTotal = 1u << 16;
-
         private const int HeaderSize = 8;
 
         private readonly Stream stream;
@@ -422,26 +416,13 @@ namespace GeoLaplace
         #region Range coder
 
         /// <summary>
-        /// Reads the split from the model; a zero count is raised to one and totals above MaxTotal
-        /// are scaled down, so the coder stays exact whatever the model reports.
+        /// The split of the range: the models keep both counts above zero and P0 + P1 at most
+        /// QuantizedStats' limit plus one increment, far below the 2^24 the range keeps.
         /// </summary>
         private static void GetSplit(IBinaryStats stats, out uint p0, out uint total)
         {
-            ulong c0 = stats.P0;
-            ulong c1 = stats.P1;
-            ulong sum = c0 + c1;
-            if (sum > MaxTotal)
-            {
-                c0 = c0 * MaxTotal / sum;
-                c1 = MaxTotal - c0;
-            }
-            if (c0 == 0)
-                c0 = 1;
-            if (c1 == 0)
-                c1 = 1;
-
-            p0 = (uint)c0;
-            total = (uint)(c0 + c1);
+            p0 = stats.P0;
+            total = stats.P0 + stats.P1;
         }
 
         /// <summary>

@@ -7,19 +7,29 @@ using Xunit;
 namespace GeoLaplace.Tests
 {
     /// <summary>
-    /// Both programs as their users run them: the encoder's Main, then Program.Decode. Paths use
+    /// Both programs as their users run them, through their Main methods. Paths use
     /// the usage text's backslash before the prefix, which needs MONO_IOMAP=all under Mono.
     /// </summary>
     public class ProgramTests
     {
         private static string Encode(params string[] args)
         {
+            return Run(typeof(Program), args);
+        }
+
+        private static string Decode(params string[] args)
+        {
+            return Run(Assembly.Load("GLDecoder").GetType("DormeDex.Program"), args);
+        }
+
+        private static string Run(Type program, string[] args)
+        {
             StringWriter output = new StringWriter();
             TextWriter console = Console.Out;
             Console.SetOut(output);
             try
             {
-                typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args });
+                program.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args });
             }
             finally
             {
@@ -46,7 +56,7 @@ namespace GeoLaplace.Tests
             Assert.Contains("Encoding average mesh", output);
 
             Directory.CreateDirectory("decoded");
-            Program.Decode(new[] { "out.gl", "decoded\\f" });
+            Decode("out.gl", "decoded\\f");
             int[] map = TestMeshes.ReadMap("map.txt");
             ObjLoader loader = new ObjLoader();
             for (int f = 0; f < 5; f++)
@@ -62,13 +72,7 @@ namespace GeoLaplace.Tests
         public void UsageTextsAndTooFewFramesWarning()
         {
             Assert.Contains("GLCoder <avgmesh.obj> <directory>\\prefix <targetfile> <bitrate> [options]", Encode());
-
-            StringWriter output = new StringWriter();
-            TextWriter console = Console.Out;
-            Console.SetOut(output);
-            Program.Decode(new string[0]);
-            Console.SetOut(console);
-            Assert.Contains("GLDecoder <filename> <directory>\\prefix", output.ToString());
+            Assert.Contains("GLDecoder <filename> <directory>\\prefix", Decode());
 
             string dir = TestMeshes.WorkingDirectory();
             TestMeshes.WriteSequence(dir, 3);

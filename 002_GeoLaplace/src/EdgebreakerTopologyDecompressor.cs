@@ -10,7 +10,8 @@ namespace GeoLaplace
     /// triangle was entered through. The triangles are then rebuilt from the last one back to the
     /// first: every triangle is glued to the triangles decoded after it (its branches, the fan
     /// around a new vertex, the other side of a hole, a handle), so no split offset is needed. A
-    /// vertex starts as one id per corner and the glued corners are merged.
+    /// vertex starts as one id per corner (the corner's own index) and the glued corners are
+    /// merged.
     /// </summary>
     public class EdgebreakerTopologyDecompressor
     {
@@ -22,10 +23,9 @@ namespace GeoLaplace
             set { inputStream = value; }
         }
 
-        // corner table of the decoded triangles: corner c belongs to triangle c / 3, the tip of a
-        // symbol triangle is its corner 0, the edge opposite corner 1 its right edge and the edge
+        // opposite corners of the decoded triangles: corner c belongs to triangle c / 3, the tip of
+        // a symbol triangle is its corner 0, the edge opposite corner 1 its right edge and the edge
         // opposite corner 2 its left edge
-        private int[] V;
         private int[] O;
         // vertex ids of merged corners (union-find)
         private int[] parent;
@@ -51,7 +51,6 @@ namespace GeoLaplace
             int[] symbols = ArithCoder.decode(inputStream);
 
             int triangles = numOfComponents + symbols.Length;
-            V = new int[3 * triangles];
             O = new int[3 * triangles];
             parent = new int[3 * triangles];
             kind = new char[triangles];
@@ -64,7 +63,6 @@ namespace GeoLaplace
             {
                 O[i] = -1;
                 child[i] = -1;
-                V[i] = i;
                 parent[i] = i;
             }
 
@@ -281,8 +279,8 @@ namespace GeoLaplace
         {
             O[a] = b;
             O[b] = a;
-            union(V[next(a)], V[prev(b)]);
-            union(V[prev(a)], V[next(b)]);
+            union(next(a), prev(b));
+            union(prev(a), next(b));
         }
 
         private int find(int v)
@@ -315,12 +313,12 @@ namespace GeoLaplace
         /// </summary>
         public int[] getV()
         {
-            int[] ids = new int[V.Length];
-            int[] number = new int[V.Length];
+            int[] ids = new int[parent.Length];
+            int[] number = new int[parent.Length];
             int n = 0;
-            for (int i = 0; i < V.Length; i++)
+            for (int i = 0; i < parent.Length; i++)
             {
-                int root = find(V[i]);
+                int root = find(i);
                 if (number[root] == 0)
                     number[root] = ++n;
                 ids[i] = number[root] - 1;

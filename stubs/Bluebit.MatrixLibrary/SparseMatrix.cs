@@ -28,7 +28,7 @@ namespace Bluebit.MatrixLibrary
             {
                 for (int k = rowStarts[i]; k < rowStarts[i + 1]; k++)
                 {
-                    Add(i, columns[k], values[k]);
+                    this[i, columns[k]] += values[k];
                     if (columns[k] >= _cols)
                     {
                         _cols = columns[k] + 1;
@@ -206,20 +206,6 @@ namespace Bluebit.MatrixLibrary
                 target[i] = sum;
             }
             return new Vector(target);
-        }
-
-        private void Add(int i, int j, double value)
-        {
-            int k = _columns[i].BinarySearch(j);
-            if (k >= 0)
-            {
-                _values[i][k] += value;
-            }
-            else
-            {
-                _columns[i].Insert(~k, j);
-                _values[i].Insert(~k, value);
-            }
         }
     }
 }

@@ -454,8 +454,9 @@ namespace GeoLaplace
                 SparseMatrix sp1 = matrixFromAIJ(matrixValues, matrixJ, matrixI, vertexCount, vertexCount + allVertices.Count + this.anchorCount);
 
                 // The average mesh must be set before Execute for non-Tutte types, since both
-                // eWeights and these vectors read its points.
-                if (this.laplacianType != LaplacianType.Tutte)
+                // eWeights and these vectors read its points. Prediction during traversal reads
+                // these vectors for every type.
+                if (this.laplacianType != LaplacianType.Tutte || this.encodeDuringTraversal)
                 {
                     Vector avgX = new Vector(vertexCount), avgY = new Vector(vertexCount), avgZ = new Vector(vertexCount);
                     for (int i = 0; i < vertexCount; i++)

@@ -113,7 +113,8 @@ namespace GeoLaplace
             if (this[c].v != v)
                 throw new Exception("vertex not found in triangle");
 
-            return this[c].o.v;
+            if (this[c].o != null) return this[c].o.v;
+            else return -1;
         }
         public int GetOppositeVertex(int v, int v2, int v3)
         {

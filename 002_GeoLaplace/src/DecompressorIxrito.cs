@@ -68,7 +68,7 @@ namespace GeoLaplace
             System.IO.FileStream file = null;
             try
             {
-                file = new System.IO.FileStream(fileName, System.IO.FileMode.Open);
+                file = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read);
                 System.IO.BinaryReader breader = new System.IO.BinaryReader(file);
 
                 int numVertices = breader.ReadInt32();

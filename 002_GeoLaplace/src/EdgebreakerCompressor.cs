@@ -460,9 +460,9 @@ namespace GeoLaplace
                     }
                     else
                     {
-                        // Three boundary vertices with two neighbours: both sides are traversed
-                        // recursively before the -6 code replaces markHole's pair, so that pair
-                        // must still be last.
+                        // Three boundary vertices with two neighbours: markHole's pair is taken
+                        // off before both sides are traversed recursively, since they may add
+                        // pairs of their own, and is put back with the -6 code afterwards.
                         if (O[prev(it)] != -1 && O[next(it)] != -1)//zataceni do dvou smeru
                         {
                             initFirstTriangle(it);
@@ -473,11 +473,11 @@ namespace GeoLaplace
                             M[V[prev(it)]] = prev(it) + 1;
                             holeStartingComponents.AddLast(numOfComponents);
                             markHole(next(it));
-                            compress(O[prev(it)]);
-                            compress(O[next(it)]);
                             aa = (int)holes.Last.Value;
                             holes.RemoveLast();
                             holes.RemoveLast();
+                            compress(O[prev(it)]);
+                            compress(O[next(it)]);
                             holes.AddLast(-6);
                             holes.AddLast(aa);
                         }

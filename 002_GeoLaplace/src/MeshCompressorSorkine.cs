@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Linq;
 using Bluebit.MatrixLibrary;
 
 namespace GeoLaplace
@@ -231,13 +232,13 @@ namespace GeoLaplace
 
                 // determinar a lista de vértices em ordem de decode (conj. fecho transitivo)
                 List<int> order = new List<int>();
-                bool[] visited = new bool[pointCount];
+                bool[] visited = new bool[input.Points.Length];
                 int found = 0;
-                while (found < pointCount)
+                while (found < input.Points.Length)
                 {
                     int idx = 0;
                     // This scan stops at the lowest unvisited index. It is only reached while
-                    // found < pointCount, so an unvisited index always exists.
+                    // found < input.Points.Length, so an unvisited index always exists.
                     for (; visited[idx]; idx++) ;
                     visited[idx] = true;
                     found++;
@@ -492,7 +493,8 @@ namespace GeoLaplace
 
         /// <summary>
         /// Moves each vertex from index i to map[i] and rewrites triangle corners the same way.
-        /// Every entry of map must be a valid, distinct index.
+        /// Every entry of map must be a distinct index, or -1 for a vertex in no triangle, which is
+        /// dropped as the decoder drops it.
         /// </summary>
         public TriangleMesh renumber(TriangleMesh input, int[] map)
         {
@@ -506,9 +508,10 @@ namespace GeoLaplace
                 t.V3 = map[input.Triangles[i].V3];
                 triangles[i] = t;
             }
-            Point3D[] points = new Point3D[input.Points.Length];
-            for (int i = 0; i < points.Length; i++)
-                points[map[i]] = input.Points[i];
+            Point3D[] points = new Point3D[map.Max() + 1];
+            for (int i = 0; i < input.Points.Length; i++)
+                if (map[i] != -1)
+                    points[map[i]] = input.Points[i];
             output.Triangles = triangles;
             output.Points = points;
             return output;

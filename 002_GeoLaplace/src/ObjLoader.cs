@@ -83,8 +83,7 @@ namespace GeoLaplace
             // edges and be split off as a complex edge instead of dropped.
             mesh.RemoveDuplicateTriangles();
             mesh.RemoveComplexEdges();
-            // A vertex in no face must be gone before the corner table is built, or its fan walk
-            // starts from corner 0 and RemoveComplexVertices fails on it.
+            // A vertex in no face is dropped before the corner table is built.
             mesh.removeUnusedVertices(fileIndex);
             // RemoveComplexVertices builds the table only when none exists, so it is built here
             // from the final faces and points.

@@ -751,9 +751,8 @@ namespace GeoLaplace
             }
             for (int i = 0; i < (vector.Length - 1) % ss; i++)
             {
-                // Tail samples start at index a, overwriting the slot holding vector[ss*a]. That
-                // overwrite is mirrored exactly in the decoder.
-                toEncode[a + i] = vector[ss * a + i + 1];
+                // Tail samples follow the kept sample vector[ss*a], from index a + 1.
+                toEncode[a + 1 + i] = vector[ss * a + i + 1];
             }
 
             encodeVectorWavelet(toEncode, data, qw);
@@ -768,7 +767,7 @@ namespace GeoLaplace
             }
             for (int i = 0; i < (vector.Length - 1) % ss; i++)
             {
-                vector[ss * a + i + 1] = toEncode[a + i];
+                vector[ss * a + i + 1] = toEncode[a + 1 + i];
             }
 
             // Interpolate
@@ -1293,8 +1292,8 @@ namespace GeoLaplace
         }
 
         /// <summary>
-        /// Must rebuild the subsample layout exactly as encodeVectorSubsamp does, including the
-        /// tail overwrite at index s.
+        /// Must rebuild the subsample layout exactly as encodeVectorSubsamp does, with the tail
+        /// from index s + 1.
         /// </summary>
         private void decodeVectorSubsamp(double[] vector, int[] values, float qw, int ss, ref int pos)
         {
@@ -1309,7 +1308,7 @@ namespace GeoLaplace
             }
             for (int i = 0; i < (vector.Length - 1) % ss; i++)
             {
-                vector[ss * s + i + 1] = toDecode[s + i];
+                vector[ss * s + i + 1] = toDecode[s + 1 + i];
             }
 
             // Interpolate

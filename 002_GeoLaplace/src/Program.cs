@@ -225,7 +225,7 @@ namespace GeoLaplace
             }
 
             MeshCompressorSorkine encoder = new MeshCompressorSorkine();
-            FileStream fs = new FileStream(args[0], FileMode.Open);
+            FileStream fs = new FileStream(args[0], FileMode.Open, FileAccess.Read);
             TriangleMesh avgmesh = encoder.Decode(fs);
             // The precision step is applied only when geometry was encoded, mirroring the encoder
             // so predictions use identical reference values.

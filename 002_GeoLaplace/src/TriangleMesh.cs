@@ -490,6 +490,8 @@ namespace GeoLaplace
 
             for (int v = 0; v < points.Length; v++)
             {
+                // A vertex in no face has no fan to walk.
+                if (incident[v].Count == 0) continue;
                 int[] foundNeighbours = VF(v);
                 // A vertex whose single fan misses some of its faces joins several fans; each
                 // extra fan gets its own copy of the point.

@@ -20,7 +20,9 @@ namespace GeoLaplace.Tests
             yield return new object[] { "cylinder", TestMeshes.Grid(6, 4, true) };
             yield return new object[] { "torus", TestMeshes.Grid(7, 5, true, true) };
             yield return new object[] { "two components", TestMeshes.Union(TestMeshes.Sphere(5, 4), TestMeshes.Grid(3, 2)) };
-            yield return new object[] { "single triangle", TestMeshes.Mesh(new[] { new Point3D(0, 0, 0), new Point3D(1, 0, 0), new Point3D(0, 1, 0) }, new[] { new Triangle(0, 1, 2) }) };
+            TriangleMesh triangle = TestMeshes.Mesh(new[] { new Point3D(0, 0, 0), new Point3D(1, 0, 0), new Point3D(0, 1, 0) }, new[] { new Triangle(0, 1, 2) });
+            yield return new object[] { "single triangle", triangle };
+            yield return new object[] { "lone triangle last", TestMeshes.Union(TestMeshes.Grid(3, 2), triangle) };
         }
 
         [Theory]
@@ -54,6 +56,15 @@ namespace GeoLaplace.Tests
             }
             Assert.Equal(Enumerable.Range(0, mesh.Points.Length), map.OrderBy(v => v));
             Assert.Equal(mesh.Triangles.Select(t => Key(map[t.V1], map[t.V2], map[t.V3])).OrderBy(k => k), triangles.Select(t => Key(t.V1, t.V2, t.V3)).OrderBy(k => k));
+        }
+
+        [Fact]
+        public void OppositeVertexAcrossTheBorderIsMinusOne()
+        {
+            CornerTable table = new CornerTable(new[] { new Triangle(0, 1, 2), new Triangle(2, 1, 3) }, 4);
+            Assert.Equal(3, table.GetOppositeVertex(0, 0));
+            Assert.Equal(-1, table.GetOppositeVertex(1, 0));
+            Assert.Equal(-1, table.GetOppositeVertex(2, 0, 1));
         }
 
         private static void AddTriangle(List<int> order, EventArgs e)

@@ -30,6 +30,17 @@ namespace GeoLaplace.Tests
         }
 
         [Fact]
+        public void ComplexVertexIsSplitAndAVertexInNoFaceIsSkipped()
+        {
+            TriangleMesh mesh = TestMeshes.Mesh(new[] { new Point3D(0, 0, 0), new Point3D(1, 0, 0), new Point3D(0, 1, 0), new Point3D(-1, 0, 0), new Point3D(0, -1, 0), new Point3D(9, 9, 9) },
+                new[] { new Triangle(0, 1, 2), new Triangle(0, 3, 4) });
+            mesh.initCornerTable();
+            mesh.RemoveComplexVertices();
+            Assert.Equal(7, mesh.Points.Length);
+            Assert.Equal(1, mesh.Triangles.Count(t => t.V1 == 0 || t.V2 == 0 || t.V3 == 0));
+        }
+
+        [Fact]
         public void SavedMeshLoadsBackUnchanged()
         {
             TestMeshes.WorkingDirectory();

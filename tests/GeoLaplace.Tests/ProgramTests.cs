@@ -56,7 +56,8 @@ namespace GeoLaplace.Tests
             Assert.Contains("Encoding average mesh", output);
 
             Directory.CreateDirectory("decoded");
-            Decode("out.gl", "decoded\\f");
+            using (File.OpenRead("out.gl"))
+                Decode("out.gl", "decoded\\f");
             int[] map = TestMeshes.ReadMap("map.txt");
             ObjLoader loader = new ObjLoader();
             for (int f = 0; f < 5; f++)

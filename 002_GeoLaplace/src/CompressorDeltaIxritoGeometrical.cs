@@ -544,6 +544,8 @@ namespace GeoLaplace
                         sm = sp1 * sp0;
                         // Rows for anchors not yet chosen are still empty. They add nothing to A^T
                         // A, so the partial system is valid in each round.
+                        if (solver != null)
+                            solver.Dispose();
                         solver = new SparseSolver(sm);
                         anchMultDecod = sp1 * decodedVectors[0];
                         vects[0] = solver.Solve(anchMultDecod);
@@ -603,6 +605,7 @@ namespace GeoLaplace
                         vects[i] = new Vector(vertexCount + allVertices.Count + this.anchorCount);
                     }
                 }
+                solver.Dispose();
 
                 // The trajectories now hold what the decoder will reconstruct. The Decode call
                 // below turns them into positions for the result and the error measurement.
@@ -1462,6 +1465,7 @@ namespace GeoLaplace
                 Vector solVec = sp1 * decodedVectors[i];
                 vects[i] = solver.Solve(solVec);
             }
+            solver.Dispose();
 
             for (int i = 0; i < vertexCount; i++)
             {

@@ -429,7 +429,7 @@ namespace GeoLaplace
 
                         // pick next constraint
                         double maxNorm = 0.0;
-                        int maxID = -1;
+                        int maxID = 0;
                         for (int j = 0; j < input.Points.Length; j++)
                         {
                             Point3D original = input.Points[j];
@@ -475,6 +475,7 @@ namespace GeoLaplace
                 Matrix aa1 = fsolver.Solve(c11);
                 Matrix aa2 = fsolver.Solve(c22);
                 Matrix aa3 = fsolver.Solve(c33);
+                fsolver.Dispose();
 
                 bw.Write(randomAnchors);
                 if (!randomAnchors)
@@ -771,6 +772,7 @@ namespace GeoLaplace
                 Matrix a1 = solver.Solve(c1);
                 Matrix a2 = solver.Solve(c2);
                 Matrix a3 = solver.Solve(c3);
+                solver.Dispose();
                 result.Points = new Point3D[pointCount];
                 for (int i = 0; i < pointCount; i++)
                 {

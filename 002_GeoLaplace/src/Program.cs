@@ -13,7 +13,7 @@ namespace GeoLaplace
         /// </summary>
         static void Main(string[] args)
         {
-            if (args.Length < 1)
+            if (args.Length < 4)
             {
                 System.Console.WriteLine("Geometric Laplacian Encoder");
                 System.Console.WriteLine("------------------------------------------");
@@ -205,7 +205,7 @@ namespace GeoLaplace
         /// <param name="args"></param>
         public static void Decode(string[] args)
         {
-            if (args.Length < 1)
+            if (args.Length < 2)
             {
                 System.Console.WriteLine("Geometric Laplacian Decoder - reference implementation");
                 System.Console.WriteLine("------------------------------------------");
@@ -236,6 +236,7 @@ namespace GeoLaplace
             CompressorDeltaIxritoGeometrical cmpr = new CompressorDeltaIxritoGeometrical();
             cmpr.avgMesh = avgmesh;
             TriangleMesh[] rec = cmpr.Decode(fs);
+            fs.Close();
 
             string prefix = args[1];
 

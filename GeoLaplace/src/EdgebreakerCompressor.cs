@@ -62,14 +62,14 @@ namespace GeoLaplace
         //citac symbolu 'S' v sekvenci CLERS
         private int sCounter;
         //seznam navazani (dvojice indexu CLERS a komponenty)
-        private LinkedList<Integer> handles;
+        private LinkedList<int> handles;
         /// <summary>
         /// Holds pairs of values, a code and a count; the start routines replace the (sCounter,
         /// length) pair that markHole appends with (negative case code, length).
         /// </summary>
-        private LinkedList<Integer> holes;
+        private LinkedList<int> holes;
         //seznam pocatecnich indexu komponent v sekvenci Clers
-        private LinkedList<Integer> holeStartingComponents;
+        private LinkedList<int> holeStartingComponents;
         //pomocna promenna pro ovladani udalosti informujici o prubehu komprese
         private int progressStep;
 
@@ -146,27 +146,20 @@ namespace GeoLaplace
                 // symbols.
                 writer.Write(numOfComponents);
                 writer.Write(handles.Count);
-                int tmp;
-                foreach (Integer h in handles)
+                foreach (int h in handles)
                 {
-                    tmp = (int)h;
-                    
-                    writer.Write(tmp);
+                    writer.Write(h);
                 }
                 
                 writer.Write(holes.Count);
-                foreach (Integer h in holes)
+                foreach (int h in holes)
                 {
-                    tmp = (int)h;
-
-                    writer.Write(tmp);
+                    writer.Write(h);
                 }
                 writer.Write(holeStartingComponents.Count);
-                foreach (Integer h in holeStartingComponents)
+                foreach (int h in holeStartingComponents)
                 {
-                    tmp = (int)h;
-
-                    writer.Write(tmp);
+                    writer.Write(h);
                 }
 
                 // Only the first lastTriangle entries of CLERS are filled; the array length is the
@@ -311,9 +304,9 @@ namespace GeoLaplace
             invisibleTriangles = 0;
 
             sCounter = 0;//citac symbolu 'S'
-            handles = new LinkedList<Integer>();//pomocna struktura ukladajici navazani a komponenty
-            holes = new LinkedList<Integer>();//pomocna struktura obsahujici komponenty
-            holeStartingComponents = new LinkedList<Integer>();//pomocna struktura obsahujici pocatky jednotlivych komponent
+            handles = new LinkedList<int>();//pomocna struktura ukladajici navazani a komponenty
+            holes = new LinkedList<int>();//pomocna struktura obsahujici komponenty
+            holeStartingComponents = new LinkedList<int>();//pomocna struktura obsahujici pocatky jednotlivych komponent
         }
 
         //zacni kodovat od rohu c
@@ -376,7 +369,7 @@ namespace GeoLaplace
                     M[V[prev(it)]] = prev(it) + 1;
                     markHole(it);                    
                     // Swaps the trailing (sCounter, length) pair for (-1, length).
-                    int aa = (int)holes.Last.Value;
+                    int aa = holes.Last.Value;
                     holes.RemoveLast();
                     holes.RemoveLast();
                     holes.AddLast(-1);
@@ -391,7 +384,7 @@ namespace GeoLaplace
                     initFirstTriangle(it);
 
                     markHole(it);
-                    aa = (int)holes.Last.Value;
+                    aa = holes.Last.Value;
                     holes.RemoveLast();
                     holes.RemoveLast();
                     // If the right neighbour exists, the code records whether the opposite vertex
@@ -404,7 +397,7 @@ namespace GeoLaplace
                             holes.AddLast(-7);
                             holes.AddLast(aa);
                             markHole(prev(it));
-                            aa = (int)holes.Last.Value;
+                            aa = holes.Last.Value;
                             holes.RemoveLast();
                             holes.RemoveLast();
                             holes.AddLast(-7);
@@ -449,7 +442,7 @@ namespace GeoLaplace
                         holeStartingComponents.AddLast(numOfComponents);
 
                         markHole(next(it));
-                        aa = (int)holes.Last.Value;
+                        aa = holes.Last.Value;
                         holes.RemoveLast();
                         holes.RemoveLast();
                         holes.AddLast(-3);
@@ -473,7 +466,7 @@ namespace GeoLaplace
                             M[V[prev(it)]] = prev(it) + 1;
                             holeStartingComponents.AddLast(numOfComponents);
                             markHole(next(it));
-                            aa = (int)holes.Last.Value;
+                            aa = holes.Last.Value;
                             holes.RemoveLast();
                             holes.RemoveLast();
                             compress(O[prev(it)]);
@@ -493,7 +486,7 @@ namespace GeoLaplace
 
                             initFirstTriangle(it);
                             markHole(next(it));
-                            aa = (int)holes.Last.Value;
+                            aa = holes.Last.Value;
                             holes.RemoveLast();
                             holes.RemoveLast();
                             if (M[V[prev(it)]] == -1)
@@ -501,7 +494,7 @@ namespace GeoLaplace
                                 holes.AddLast(-8);
                                 holes.AddLast(aa);
                                 markHole(prev(it));
-                                aa = (int)holes.Last.Value;
+                                aa = holes.Last.Value;
                                 holes.RemoveLast();
                                 holes.RemoveLast();
                                 holes.AddLast(-8);
@@ -871,36 +864,36 @@ namespace GeoLaplace
             return new string(CLERS, 0, lastTriangle);
         }
 
-        public Integer[] getHandles()
+        public int[] getHandles()
         {
-            Integer[] handles1 = new Integer[handles.Count];
+            int[] handles1 = new int[handles.Count];
 
             int i = 0;
-            foreach (Integer h in handles)
+            foreach (int h in handles)
             {
                 handles1[i] = h;
                 i++;
             }
             return handles1;
         }
-        public Integer[] getHoles()
+        public int[] getHoles()
         {
-            Integer[] holes1 = new Integer[holes.Count];
+            int[] holes1 = new int[holes.Count];
 
             int i = 0;
-            foreach (Integer h in holes)
+            foreach (int h in holes)
             {
                 holes1[i] = h;
                 i++;
             }
             return holes1;
         }
-        public Integer[] getHoleStarts()
+        public int[] getHoleStarts()
         {
-            Integer[] holeSt1 = new Integer[holeStartingComponents.Count];
+            int[] holeSt1 = new int[holeStartingComponents.Count];
 
             int i = 0;
-            foreach (Integer h in holeStartingComponents)
+            foreach (int h in holeStartingComponents)
             {
                 holeSt1[i] = h;
                 i++;

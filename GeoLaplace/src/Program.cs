@@ -162,10 +162,10 @@ namespace GeoLaplace
                     StepCrossGenerator sg1 = new StepCrossGenerator();
                     // Ranges are start:step:end for B, QB and QC. This search starts higher and
                     // moves upwards toward the target rate.
-                    sg1.V1 = "70:2:1000";
-                    sg1.V2 = "21:1:40";
-                    sg1.V3 = "8:1:40";
-                    sg1.StepCrossGenerator_SetupDialogClosed();
+                    sg1.RangeB = "70:2:1000";
+                    sg1.RangeQB = "21:1:40";
+                    sg1.RangeQC = "8:1:40";
+                    sg1.ParseRanges();
                     sg1.UseTargetRate = true;
                     sg1.TargetRate = double.Parse(args[3], invariant);
                     sg1.Upwards = true;
@@ -183,10 +183,10 @@ namespace GeoLaplace
                     StepCrossGenerator sg = new StepCrossGenerator();
                     // Default search: a wider B range and QC from 0, searching downwards toward
                     // the target rate.
-                    sg.V1 = "10:5:1000";
-                    sg.V2 = "15:1:40";
-                    sg.V3 = "0:1:40";
-                    sg.StepCrossGenerator_SetupDialogClosed();
+                    sg.RangeB = "10:5:1000";
+                    sg.RangeQB = "15:1:40";
+                    sg.RangeQC = "0:1:40";
+                    sg.ParseRanges();
                     sg.UseTargetRate = true;
                     sg.TargetRate = double.Parse(args[3], invariant);
                     sg.Upwards = false;

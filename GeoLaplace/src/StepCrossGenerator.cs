@@ -15,9 +15,9 @@ namespace GeoLaplace
         /// <summary>
         /// Ranges as "start:step:end" for B, QB and QC.
         /// </summary>
-        public string V1 { get; set; }
-        public string V2 { get; set; }
-        public string V3 { get; set; }
+        public string RangeB { get; set; }
+        public string RangeQB { get; set; }
+        public string RangeQC { get; set; }
 
         public bool UseTargetRate { get; set; }
 
@@ -36,9 +36,9 @@ namespace GeoLaplace
         private double[] step = new double[3];
         private double[] end = new double[3];
 
-        public void StepCrossGenerator_SetupDialogClosed()
+        public void ParseRanges()
         {
-            string[] ranges = { V1, V2, V3 };
+            string[] ranges = { RangeB, RangeQB, RangeQC };
             for (int i = 0; i < 3; i++)
             {
                 string[] parts = ranges[i].Split(':');

@@ -16,10 +16,10 @@ namespace GeoLaplace.Tests
         private static double[] Search(TriangleMesh[] frames, TriangleMesh average, string b, string qb, string qc, bool useTarget, double target, bool upwards)
         {
             StepCrossGenerator search = new StepCrossGenerator();
-            search.V1 = b;
-            search.V2 = qb;
-            search.V3 = qc;
-            search.StepCrossGenerator_SetupDialogClosed();
+            search.RangeB = b;
+            search.RangeQB = qb;
+            search.RangeQC = qc;
+            search.ParseRanges();
             search.UseTargetRate = useTarget;
             search.TargetRate = target;
             search.Upwards = upwards;

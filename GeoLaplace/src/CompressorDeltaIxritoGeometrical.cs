@@ -26,7 +26,7 @@ namespace GeoLaplace
 
         LaplacianType laplacianType = LaplacianType.MVC;
 
-        public LaplacianType LaplacianType1
+        public LaplacianType Laplacian
         {
             get { return laplacianType; }
             set { laplacianType = value; }
@@ -174,7 +174,7 @@ namespace GeoLaplace
                 writer.Write(eps);
                 writer.Write(anchorCount);
                 writer.Write(frameCount);
-                writer.Write(this.LaplacianType1 == LaplacianType.Tutte);
+                writer.Write(this.Laplacian == LaplacianType.Tutte);
 
                 // Each trajectory is replaced by its PCA coefficients. From here on,
                 // trajectories[v] has baseSize entries instead of frameCount*3.

@@ -144,11 +144,11 @@ namespace GeoLaplace
             double[] bestB = null;
             if (tutteLaplacian)
             {
-                cmpr.LaplacianType1 = CompressorDeltaIxritoGeometrical.LaplacianType.Tutte;
+                cmpr.Laplacian = CompressorDeltaIxritoGeometrical.LaplacianType.Tutte;
                 cmpr.EncodeDuringTraversal = false;
             }
             else
-                cmpr.LaplacianType1 = CompressorDeltaIxritoGeometrical.LaplacianType.MVC;
+                cmpr.Laplacian = CompressorDeltaIxritoGeometrical.LaplacianType.MVC;
 
             if (setConfig)
             {

@@ -44,7 +44,7 @@ namespace GeoLaplace.Tests
             TriangleMesh[] frames = TestMeshes.Sequence(5, out average);
             CompressorDeltaIxritoGeometrical encoder = new CompressorDeltaIxritoGeometrical();
             encoder.avgMesh = average;
-            encoder.LaplacianType1 = CompressorDeltaIxritoGeometrical.LaplacianType.Tutte;
+            encoder.Laplacian = CompressorDeltaIxritoGeometrical.LaplacianType.Tutte;
             encoder.EncodeDuringTraversal = true;
             encoder.Execute(frames, new double[] { 15, 20, 10 }, new FileStream("tutte.dat", FileMode.Create));
 

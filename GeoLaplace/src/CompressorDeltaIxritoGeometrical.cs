@@ -643,7 +643,7 @@ namespace GeoLaplace
                 // outStream, so connectivity is not part of bpfv.
                 ebc.Run(triangles, vertexCount);
 
-                int anchorComponents2 = 0;
+                int nonZeroComponents = 0;
                 // Write order after the basis: traversal flag, component residuals, first-triangle
                 // values (traversal only), anchorData, random-anchor flag, anchor indices (greedy
                 // only). Decode must follow the same order.
@@ -655,21 +655,20 @@ namespace GeoLaplace
                     {
                         myResiduals = this.residualsTraversal[i];
                     }
-                    // isnull is true when the component has at least one nonzero residual.
                     // Every component is written, since Decode reads one block per basis vector.
-                    bool isnull = false;
+                    bool hasNonZero = false;
                     foreach (int res in myResiduals)
                     {
                         if (res != 0)
                         {
-                            isnull = true;
+                            hasNonZero = true;
                             break;
                         }
                     }
                     ArithCoder.encode(myResiduals.ToArray(), outStream);
-                    if (isnull)
+                    if (hasNonZero)
                     {
-                        anchorComponents2++;
+                        nonZeroComponents++;
                     }
                     else
                     {
@@ -689,9 +688,9 @@ namespace GeoLaplace
 
                 // PCA decoding turns each vertex's coefficients back into frameCount*3
                 // coordinates, laid out as in initTrajectories.
-                ThreadedExecution<double[], double[]> exec0 = new ThreadedExecution<double[], double[]>(this.trajectories, this.Decode);
+                ThreadedExecution<double[], double[]> decoding = new ThreadedExecution<double[], double[]>(this.trajectories, this.Decode);
                 {
-                    double[][] decoded = exec0.Execute();
+                    double[][] decoded = decoding.Execute();
 
                     this.trajectories = decoded;
                 }
@@ -1421,7 +1420,7 @@ namespace GeoLaplace
 
             SparseMatrix sm = null;
             randomAnchors = reader.ReadBoolean();
-            int[] anchors2 = new int[anchorCount];
+            int[] anchors = new int[anchorCount];
 
             // Replaying Random(0) with the same skip rule reproduces the encoder's anchor indices.
             // This requires the same component seeds and anchorCount.
@@ -1431,10 +1430,10 @@ namespace GeoLaplace
                 for (int i = 0; i < anchorCount; i++)
                 {
                     int inx = rnd.Next(vertexCount);
-                    while (others.Contains(inx) || this.arrayContainsValue(anchors2, i, inx))
+                    while (others.Contains(inx) || this.arrayContainsValue(anchors, i, inx))
                         inx = rnd.Next(vertexCount);
 
-                    anchors2[i] = inx;
+                    anchors[i] = inx;
 
                     sp0[vertexCount + others.Count + i, inx] = 1;
                     sp1[inx, vertexCount + others.Count + i] = 1;
@@ -1443,11 +1442,11 @@ namespace GeoLaplace
             }
             else
             {
-                anchors2 = ArithCoder.decode(stream);
+                anchors = ArithCoder.decode(stream);
 
-                for (int i = 0; i < anchors2.Length; i++)
+                for (int i = 0; i < anchors.Length; i++)
                 {
-                    int inx = anchors2[i];
+                    int inx = anchors[i];
                     sp0[vertexCount + others.Count + i, inx] = 1;
                     sp1[inx, vertexCount + others.Count + i] = 1;
                 }
@@ -1475,9 +1474,9 @@ namespace GeoLaplace
                 }
             }
 
-            ThreadedExecution<double[], double[]> exec0 = new ThreadedExecution<double[], double[]>(this.trajectories, this.Decode);
+            ThreadedExecution<double[], double[]> decoding = new ThreadedExecution<double[], double[]>(this.trajectories, this.Decode);
             {
-                double[][] decoded = exec0.Execute();
+                double[][] decoded = decoding.Execute();
 
                 this.trajectories = decoded;
             }

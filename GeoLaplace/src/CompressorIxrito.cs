@@ -200,10 +200,10 @@ namespace GeoLaplace
                 #region Coefficients
 
                 //getCoefs thread
-                ThreadedExecution<double[], double[]> call1 = new ThreadedExecution<double[], double[]>(this.trajectories, new ThreadedExecution<double[], double[]>.ExecBody(GetCoefs));
+                ThreadedExecution<double[], double[]> exec = new ThreadedExecution<double[], double[]>(this.trajectories, new ThreadedExecution<double[], double[]>.ExecBody(GetCoefs));
                 // Each trajectory is projected on the basis, leaving baseSize coefficients per
                 // vertex, so later code indexes coefficients, not coordinates.
-                double[][] newCoefs = call1.Execute();
+                double[][] newCoefs = exec.Execute();
 
                 // Teh new trjectories, free memory
                 this.trajectories = newCoefs;

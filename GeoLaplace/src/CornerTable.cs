@@ -200,15 +200,15 @@ namespace GeoLaplace
 
         public List<int> IncidentTriangles(int v)
         {
-            List<int> trianlges = new List<int>();
+            List<int> triangles = new List<int>();
 
             Corner iv = _incidentCorner[v];
-            trianlges.Add(iv.t);
+            triangles.Add(iv.t);
             Corner c = null;
             if (iv.p.o != null) c = iv.p.o.p;
             while (c != iv && c != null)
             {
-                trianlges.Add(c.t);
+                triangles.Add(c.t);
                 if (c.p.o != null) c = c.p.o.p;
                 else c = null;
             }
@@ -217,12 +217,12 @@ namespace GeoLaplace
                 if (iv.n.o != null) c = iv.n.o.n;
                 while (c != null)
                 {
-                    trianlges.Add(c.t);
+                    triangles.Add(c.t);
                     if (c.n.o != null) c = c.n.o.n;
                     else c = null;
                 }
             }
-            return trianlges;
+            return triangles;
         }
 
         public bool isBorderVertex(int v)

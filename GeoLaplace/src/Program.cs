@@ -159,20 +159,20 @@ namespace GeoLaplace
             {
                 if (noOpt)
                 {
-                    StepCrossGenerator sg1 = new StepCrossGenerator();
+                    StepCrossGenerator sg = new StepCrossGenerator();
                     // Ranges are start:step:end for B, QB and QC. This search starts higher and
                     // moves upwards toward the target rate.
-                    sg1.RangeB = "70:2:1000";
-                    sg1.RangeQB = "21:1:40";
-                    sg1.RangeQC = "8:1:40";
-                    sg1.ParseRanges();
-                    sg1.UseTargetRate = true;
-                    sg1.TargetRate = double.Parse(args[3], invariant);
-                    sg1.Upwards = true;
+                    sg.RangeB = "70:2:1000";
+                    sg.RangeQB = "21:1:40";
+                    sg.RangeQC = "8:1:40";
+                    sg.ParseRanges();
+                    sg.UseTargetRate = true;
+                    sg.TargetRate = double.Parse(args[3], invariant);
+                    sg.Upwards = true;
 
                     // The search only picks parameters. The final encode to the output stream
                     // happens on the next line.
-                    bestB = sg1.Execute(cmpr, input);
+                    bestB = sg.Execute(cmpr, input);
                     
                     //now use the selected params
                     cmpr.Execute(input, bestB, encoder.fs);

@@ -929,7 +929,7 @@ namespace GeoLaplace
             B[0, 2] = this.avgmdZ[c];
 
             Matrix STT = ST.Transpose();
-            Matrix STTST = (STT) * ST;
+            Matrix STTST = STT * ST;
             // SᵀS is 3x3. It needs at least three neighbours whose delta rows are linearly
             // independent to be invertible.
             Matrix matrixBeforeInverse = STTST.Inverse();
@@ -1041,7 +1041,7 @@ namespace GeoLaplace
             B[0, 2] = this.avgmdZ[c];
 
             Matrix STT = ST.Transpose();
-            Matrix STTST = (STT) * ST;
+            Matrix STTST = STT * ST;
             Matrix matrixBeforeInverse = STTST.Inverse();
             Matrix Q = B * matrixBeforeInverse * STT;
             newV = new double[this.baseSize];
@@ -1523,8 +1523,7 @@ namespace GeoLaplace
         {
             Point3D frame = avgMesh.Points[p];
             Point3D fp = avgMesh.Points[q];
-            double res0 = (frame - fp).Abs();
-            return res0;
+            return (frame - fp).Abs();
         }
 
         /// <summary>
@@ -1737,9 +1736,8 @@ namespace GeoLaplace
             {
                 double[] edgeLengths = exec.Execute();
 
-                foreach (Object o in edgeLengths)
+                foreach (double r in edgeLengths)
                 {
-                    double r = (double)o;
                     avgLength += r;
                 }
                 // The edge set is cleared after use. The per-frame overload will fail if it is

@@ -127,7 +127,7 @@ namespace GeoLaplace
             this.baseSize = (int)parameters[0];
             // The parameter order is fixed: base size, basis quantization exponent, then residual
             // quantization bits.
-            this.basisQ = (double)parameters[1];
+            this.basisQ = parameters[1];
             this.quantizationBits = parameters[2];
 
 
@@ -623,8 +623,7 @@ namespace GeoLaplace
 
             foreach (double b in values)
             {
-                double val = (double)b;
-                ret += val;
+                ret += b;
             }
 
             #endregion

@@ -569,18 +569,18 @@ namespace GeoLaplace
                 // between reading three fit doubles and count weights.
                 if (count > 5 && approximateQuantizations != false)
                 {
-                    writer.Write((double)exponent);
-                    writer.Write((double)scale);
-                    writer.Write((double)offset);
+                    writer.Write(exponent);
+                    writer.Write(scale);
+                    writer.Write(offset);
                 }
                 else
                 {
                     for (int i = 0; i < quantWeights.Length; i++)
                     {
-                        writer.Write((double)quantWeights[i]);
+                        writer.Write(quantWeights[i]);
                     }
                 }
-                writer.Write((double)meanDelta);
+                writer.Write(meanDelta);
             }
 
             // quantize/unquantize/predict/unpredict  and count symbols
@@ -996,18 +996,18 @@ namespace GeoLaplace
                 writer.Write((ushort)(_basis[0].Length));
                 if (count > 5 && approximateQuantizations != false)
                 {
-                    writer.Write((double)b);
-                    writer.Write((double)a);
-                    writer.Write((double)c);
+                    writer.Write(b);
+                    writer.Write(a);
+                    writer.Write(c);
                 }
                 else
                 {
                     for (int i = 0; i < quantWeights.Length; i++)
                     {
-                        writer.Write((double)quantWeights[i]);
+                        writer.Write(quantWeights[i]);
                     }
                 }
-                writer.Write((double)safeDelta);
+                writer.Write(safeDelta);
             }
 
             // quantize/unquantize/predict/unpredict  and count symbols
